@@ -8,8 +8,8 @@ internal static class InstallerPins
     /// <summary>
     /// Lowercase hex SHA-256 of the whole install package: 64 characters for 32 bytes.
     /// </summary>
-    public const string PackageSha256 = "49ed474e5042d613be99ee8dd6b012d222fc809117738155f7bbc56d0d1a8c49";
-    public const string CertificateSha256 = "154b469ece420a4065d3287b038aeff12273a4f915f96b5ebf344de8cdbe4fc3";
+    public const string PackageSha256 = "4eca45b287b774bdc6846adb3609a2745ddf9675177a25d3b4a06136057042f0";
+    public const string CertificateSha256 = "a918024ca52eaf3e0858d0506ef9dfe19dc287437d8a6292e0419b49fc7dafbc";
     /// <summary>
     /// Files the package must contain, with forward-slash paths even on Windows.
     /// </summary>

@@ -144,7 +144,7 @@ public static class InstallerCore
         if (string.IsNullOrEmpty(packagePath) || !File.Exists(packagePath)) throw new InstallException(3, "This package is not the accepted candidate.");
         string actualHash = Hash(packagePath);
         // The hash is compared before the archive is opened.
-        if (!string.Equals(actualHash, "49ed474e5042d613be99ee8dd6b012d222fc809117738155f7bbc56d0d1a8c49", StringComparison.OrdinalIgnoreCase)) throw new InstallException(3, "This package is not the accepted candidate.");
+        if (!string.Equals(actualHash, InstallerPins.PackageSha256, StringComparison.OrdinalIgnoreCase)) throw new InstallException(3, "This package is not the accepted candidate.");
         PackageVerification verification = VerifyArchive(packagePath);
         verification.PackageSha256 = actualHash;
         return verification;
@@ -239,7 +239,7 @@ public static class InstallerCore
         string certificateHash;
         using (SHA256 digest = SHA256.Create()) certificateHash = Hex(digest.ComputeHash(leaf.RawData));
         // The pin is the SHA-256 of the certificate's raw DER bytes, compared as hex.
-        if (!string.Equals(certificateHash, "154b469ece420a4065d3287b038aeff12273a4f915f96b5ebf344de8cdbe4fc3", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(certificateHash, InstallerPins.CertificateSha256, StringComparison.OrdinalIgnoreCase))
             throw new InstallException(3, "The package is not signed by the pinned staging certificate.");
 
         HashSet<string> covered = new HashSet<string>(StringComparer.Ordinal);
@@ -827,7 +827,7 @@ public static class InstallerCore
     private static string Success(string operation, PackageVerification verification, bool recovered)
     {
         string label = recovered ? "Recovered" : operation == "repair" ? "Repaired" : operation == "upgrade" ? "Upgraded" : "Installed";
-        return label + " RalbeNex Illustrator Service " + PackageVersion + ". Package hash 49ed474e5042d613be99ee8dd6b012d222fc809117738155f7bbc56d0d1a8c49. Signature verified with the pinned self-signed staging certificate. Public publisher trust: " + (verification.PublicPublisherTrust ? "true" : "false") + ".";
+        return label + " RalbeNex Illustrator Service " + PackageVersion + ". Package hash " + InstallerPins.PackageSha256 + ". Signature verified with the pinned self-signed staging certificate. Public publisher trust: " + (verification.PublicPublisherTrust ? "true" : "false") + ".";
     }
     /// <summary>
     /// Returns lowercase hex. Pinned values are compared case-insensitively.
