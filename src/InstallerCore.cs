@@ -232,8 +232,13 @@ public static class InstallerCore
         foreach (KeyInfoClause clause in signed.KeyInfo)
         {
             KeyInfoX509Data data = clause as KeyInfoX509Data;
-            // If several certificates are listed, the last one read is the one that gets pinned.
-            if (data != null) foreach (X509Certificate certificate in data.Certificates) leaf = new X509Certificate2(certificate);
+            // If several certificates are listed, the first whose key checks the signature is the one
+            // that gets pinned.
+            if (data != null) foreach (X509Certificate certificate in data.Certificates)
+            {
+                X509Certificate2 candidate = new X509Certificate2(certificate);
+                if (leaf == null && signed.CheckSignature(candidate, true)) leaf = candidate;
+            }
         }
         if (leaf == null) throw new InstallException(3, "The package signature is not valid.");
         string certificateHash;

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -294,6 +295,24 @@ public sealed class SetupTests : IDisposable
         InstallException refused = Assert.Throws<InstallException>(() => InstallerCore.VerifyPinnedPackage(package));
         Assert.Equal(3, refused.Code);
         Assert.Equal("This package is not the accepted candidate.", refused.Message);
+    }
+
+    [Fact]
+    public void VerifyArchive_PinsTheCertificateThatSigned()
+    {
+        string pinned = InstallerCore.VerifyArchive(Package()).CertificateSha256;
+        // The signer's certificate followed by another one (any CA's), as a chain lists its issuer after it.
+        byte[] other = new X509Certificate2(Directory.GetFiles("/etc/ssl/certs", "*.pem")[0]).RawData;
+        string package = Package(archive =>
+        {
+            ZipArchiveEntry entry = archive.GetEntry("META-INF/signatures.xml");
+            string xml;
+            using (StreamReader reader = new StreamReader(entry.Open())) xml = reader.ReadToEnd();
+            entry.Delete();
+            Write(archive, "META-INF/signatures.xml", xml.Replace("</X509Data>",
+                "<X509Certificate>" + Convert.ToBase64String(other) + "</X509Certificate></X509Data>"));
+        });
+        Assert.Equal(pinned, InstallerCore.VerifyArchive(package).CertificateSha256);
     }
 
     [Theory]
