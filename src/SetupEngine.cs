@@ -81,12 +81,12 @@ public static class SetupEngine
             // Done is true and Code stays 0.
             if (request == "check")
             {
-                PackageVerification package_info = InstallerCore.VerifyPinnedPackage(package);
+                PackageVerification verification = InstallerCore.VerifyPinnedPackage(package);
                 string installed = InstallerCore.InstalledVersion(appData);
                 result.Operation = "check";
                 result.Done = true;
                 result.Message = "Package verified. Version " + InstallerCore.PackageVersion
-                    + ". Package hash " + package_info.PackageSha256 + ". Installed version: "
+                    + ". Package hash " + verification.PackageSha256 + ". Installed version: "
                     + (installed ?? "none") + ". Setup would: "
                     + InstallerCore.SuggestOperation(appData) + ".";
                 return result;
