@@ -190,7 +190,7 @@ public static class InstallerCore
         {
             // The manifest must name this product at exactly PackageVersion. A legacy manifest is
             // refused here.
-            Destination destination = ReadManifestText(FileTextFromHashSource(packagePath, "CSXS/manifest.xml"));
+            Destination destination = ReadManifestText(ReadPackageText(packagePath, "CSXS/manifest.xml"));
             if (!IsThisProduct(destination) || destination.Version != PackageVersion) throw new InstallException(3, "The package is not RalbeNex Illustrator Service.");
         }
         PackageVerification verification = VerifySignature(signatureXml, files);
@@ -200,7 +200,7 @@ public static class InstallerCore
         return verification;
     }
 
-    private static string FileTextFromHashSource(string packagePath, string name)
+    private static string ReadPackageText(string packagePath, string name)
     {
         using (ZipArchive archive = ZipFile.OpenRead(packagePath))
         {
